@@ -83,7 +83,7 @@ public partial class SupportWindow : Window
                 UpdateProgress.Value = value;
                 UpdateFeedback.Text = $"Downloading version {update.TargetFullRelease.Version}… {value}%";
             });
-            await updates.DownloadUpdatesAsync(update, progress.Report, download.Token);
+            await updates.DownloadUpdatesAsync(update, ((IProgress<int>)progress).Report, download.Token);
             if (!IsLoaded) return;
             ready = update.TargetFullRelease;
             UpdateFeedback.Text = $"Version {ready.Version} is ready. Restart & Install when your work is finished.";

@@ -19,11 +19,11 @@ public sealed partial class Media
         ffmpeg = root is null ? "ffmpeg.exe" : Path.Combine(root, "ffmpeg.exe");
         ffprobe = root is null ? "ffprobe.exe" : Path.Combine(root, "ffprobe.exe");
     }
-    private static string S(JsonElement e, string key) => e.TryGetProperty(key, out var value) ? value.ToString() : "";
+    private static string Text(JsonElement e, string key) => e.TryGetProperty(key, out var value) ? value.ToString() : "";
     /// <summary>
     /// Non-finite or missing values fall back, so NaN never reaches later checks.
     /// </summary>
-    private static double N(JsonElement e, string key, double fallback = 0) => double.TryParse(S(e, key), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) && double.IsFinite(v) ? v : fallback;
+    private static double Number(JsonElement e, string key, double fallback = 0) => double.TryParse(Text(e, key), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) && double.IsFinite(v) ? v : fallback;
     private static double Rate(string text)
     {
         // For example, "30000/1001" gives 29.97. Malformed text or a zero denominator gives 0,
@@ -41,46 +41,46 @@ public sealed partial class Media
         var json = await Run(ffprobe, ["-v", "error", "-protocol_whitelist", "file,pipe", "-show_streams", "-show_format", "-of", "json", path], ct);
         using var document = JsonDocument.Parse(json);
         var root = document.RootElement;
-        var format = root.GetProperty("format"); if (!S(format, "format_name").Split(',').Contains("mov")) throw new InvalidOperationException("This file is not a readable MP4/MOV/M4V container.");
-        var duration = N(format, "duration"); if (duration <= 0) throw new InvalidOperationException("This video has no readable duration.");
+        var format = root.GetProperty("format"); if (!Text(format, "format_name").Split(',').Contains("mov")) throw new InvalidOperationException("This file is not a readable MP4/MOV/M4V container.");
+        var duration = Number(format, "duration"); if (duration <= 0) throw new InvalidOperationException("This video has no readable duration.");
         var streams = root.GetProperty("streams").EnumerateArray().ToArray();
-        if (streams.Any(s => S(s, "codec_tag_string") is "encv" or "enca" || s.ToString().Contains("Encryption", StringComparison.OrdinalIgnoreCase)) || HasProtection(path)) throw new InvalidOperationException("Protected videos cannot be edited.");
-        if (streams.Any(s => S(s, "codec_type") == "subtitle")) throw new InvalidOperationException("Subtitles and captions cannot be retimed safely in this version.");
-        if (streams.Count(s => S(s, "codec_type") == "video") != 1 || streams.Count(s => S(s, "codec_type") == "audio") > 1) throw new InvalidOperationException("Choose one video track and zero or one audio track. Multitrack files are not supported.");
-        if (streams.Any(s => S(s, "codec_type") is not ("video" or "audio"))) throw new InvalidOperationException("This video contains extra data/timecode tracks that are not supported.");
-        var v = streams.Single(s => S(s, "codec_type") == "video");
-        var codec = S(v, "codec_name"); if (codec is not ("h264" or "hevc")) throw new InvalidOperationException("Only H.264 and SDR HEVC video are verified. This codec is not supported.");
-        if (S(v, "pix_fmt") != "yuv420p" || S(v, "color_transfer") is "smpte2084" or "arib-std-b67" || S(v, "color_primaries") == "bt2020" || S(v, "color_space") is "bt2020nc" or "bt2020c" || v.ToString().Contains("DOVI", StringComparison.OrdinalIgnoreCase) || v.ToString().Contains("Mastering display", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("HDR, Dolby Vision, alpha and non-8-bit 4:2:0 video are not verified and cannot be edited here.");
-        if (v.TryGetProperty("disposition", out var d) && N(d, "attached_pic") != 0) throw new InvalidOperationException("An attached picture is not a video.");
-        if (v.TryGetProperty("closed_captions", out _) && N(v, "closed_captions") != 0) throw new InvalidOperationException("Embedded captions are not supported.");
+        if (streams.Any(s => Text(s, "codec_tag_string") is "encv" or "enca" || s.ToString().Contains("Encryption", StringComparison.OrdinalIgnoreCase)) || HasProtection(path)) throw new InvalidOperationException("Protected videos cannot be edited.");
+        if (streams.Any(s => Text(s, "codec_type") == "subtitle")) throw new InvalidOperationException("Subtitles and captions cannot be retimed safely in this version.");
+        if (streams.Count(s => Text(s, "codec_type") == "video") != 1 || streams.Count(s => Text(s, "codec_type") == "audio") > 1) throw new InvalidOperationException("Choose one video track and zero or one audio track. Multitrack files are not supported.");
+        if (streams.Any(s => Text(s, "codec_type") is not ("video" or "audio"))) throw new InvalidOperationException("This video contains extra data/timecode tracks that are not supported.");
+        var v = streams.Single(s => Text(s, "codec_type") == "video");
+        var codec = Text(v, "codec_name"); if (codec is not ("h264" or "hevc")) throw new InvalidOperationException("Only H.264 and SDR HEVC video are verified. This codec is not supported.");
+        if (Text(v, "pix_fmt") != "yuv420p" || Text(v, "color_transfer") is "smpte2084" or "arib-std-b67" || Text(v, "color_primaries") == "bt2020" || Text(v, "color_space") is "bt2020nc" or "bt2020c" || v.ToString().Contains("DOVI", StringComparison.OrdinalIgnoreCase) || v.ToString().Contains("Mastering display", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("HDR, Dolby Vision, alpha and non-8-bit 4:2:0 video are not verified and cannot be edited here.");
+        if (v.TryGetProperty("disposition", out var d) && Number(d, "attached_pic") != 0) throw new InvalidOperationException("An attached picture is not a video.");
+        if (v.TryGetProperty("closed_captions", out _) && Number(v, "closed_captions") != 0) throw new InvalidOperationException("Embedded captions are not supported.");
         // Only a negative container start shifts tracks. A positive start stays as each track's
         // offset.
-        var origin = Math.Min(0, N(format, "start_time"));
+        var origin = Math.Min(0, Number(format, "start_time"));
         var picture = ParseTrack(v, ref duration, ref origin);
         if (picture.Width <= 0 || picture.Height <= 0 || !double.IsFinite(picture.Fps) || picture.Fps <= 0 || picture.Fps > 240) throw new InvalidOperationException("This video's dimensions or frame rate are not supported.");
-        var audios = streams.Where(s => S(s, "codec_type") == "audio").ToArray();
+        var audios = streams.Where(s => Text(s, "codec_type") == "audio").ToArray();
         var audio = audios.Length == 0 ? null : ParseTrack(audios[0], ref duration, ref origin);
         if (audio is not null && ((audio.Codec is not ("aac" or "alac" or "mp3" or "pcm_s16le" or "pcm_s24le" or "pcm_s32le" or "pcm_f32le")) || audio.SampleRate <= 0)) throw new InvalidOperationException("This audio codec is not supported.");
         // The duration grows to cover whichever track ends last.
         duration = Math.Max(duration, Math.Max(picture.Start + picture.Duration, audio is null ? 0 : audio.Start + audio.Duration));
         return new Video(path, duration, picture, audio, await Hash(path, ct));
     }
-    private static string F(double number) => number.ToString("0.############", CultureInfo.InvariantCulture);
+    private static string Format(double number) => number.ToString("0.############", CultureInfo.InvariantCulture);
     public static string Filters(Video video, Speed speed, bool preservePitch)
     {
         var r = speed.Value;
         // Rebases video to zero, divides timestamps by the speed, then adds back the source start
         // offset scaled the same way. For example, a 0.5 s start at speed 2 begins at 0.25 s.
-        string filter = $"[0:{video.Picture.Index}]setpts=(PTS-STARTPTS)/{F(r)}+{F(video.Picture.Start / r)}/TB[v]";
+        string filter = $"[0:{video.Picture.Index}]setpts=(PTS-STARTPTS)/{Format(r)}+{Format(video.Picture.Start / r)}/TB[v]";
         if (video.Audio is { } audio)
         {
             var actions = new List<string> { "asetpts=PTS-STARTPTS" };
             // A single atempo only accepts factors from 0.5 to 2, so larger changes are chained.
             // For example, 0.25 becomes atempo=0.5,atempo=0.5, and 5 becomes
             // atempo=2,atempo=2,atempo=1.25.
-            if (preservePitch) { double remaining = r; while (remaining < 0.5) { actions.Add("atempo=0.5"); remaining /= 0.5; } while (remaining > 2) { actions.Add("atempo=2"); remaining /= 2; } actions.Add("atempo=" + F(remaining)); }
-            else actions.Add($"asetrate={F(audio.SampleRate * r)},aresample={audio.SampleRate}");
-            actions.Add("asetpts=PTS-STARTPTS+" + F(audio.Start / r) + "/TB");
+            if (preservePitch) { double remaining = r; while (remaining < 0.5) { actions.Add("atempo=0.5"); remaining /= 0.5; } while (remaining > 2) { actions.Add("atempo=2"); remaining /= 2; } actions.Add("atempo=" + Format(remaining)); }
+            else actions.Add($"asetrate={Format(audio.SampleRate * r)},aresample={audio.SampleRate}");
+            actions.Add("asetpts=PTS-STARTPTS+" + Format(audio.Start / r) + "/TB");
             filter += $";[0:{audio.Index}]{string.Join(',', actions)}[a]";
         }
         return filter;
@@ -113,7 +113,7 @@ public sealed partial class Media
             if (video.Audio is not null) arguments.AddRange(["-map", "[a]", "-c:a", "aac", "-aac_coder", "fast", "-b:a", "192k"]);
             arguments.AddRange(["-c:v", encoder, "-preset", "fast", "-crf", "18", "-pix_fmt", "yuv420p", "-threads", "2"]);
             if (encoder == "libx265") arguments.AddRange(["-tag:v", "hvc1", "-x265-params", "pools=2:frame-threads=2:log-level=error"]);
-            arguments.AddRange(["-fps_mode", "passthrough", "-enc_time_base:v", "filter", "-bsf:v", "setts=pts=PTS:dts=DTS:duration=DURATION/" + F(speed.Value), "-map_metadata", "-1", "-metadata:s:v:0", "rotate=0", "-movflags", "+faststart", "-progress", "pipe:1", temporary]);
+            arguments.AddRange(["-fps_mode", "passthrough", "-enc_time_base:v", "filter", "-bsf:v", "setts=pts=PTS:dts=DTS:duration=DURATION/" + Format(speed.Value), "-map_metadata", "-1", "-metadata:s:v:0", "rotate=0", "-movflags", "+faststart", "-progress", "pipe:1", temporary]);
             // out_time_us is in microseconds and is divided by the expected output length. For
             // example, a 10 s source at 2x expects 5 s, so 2,500,000 reports 0.5. The value is
             // capped at .94 to leave room for validation.
@@ -176,11 +176,11 @@ public sealed partial class Media
         {
             // The rotation must be a multiple of 90 within 0.01. C# % keeps the sign, so -90 stays
             // -90.
-            if (side.TryGetProperty("rotation", out _)) { var value = N(side, "rotation"); if (Math.Abs(value - Math.Round(value / 90) * 90) > .01) throw new InvalidOperationException("Only right-angle video orientation is verified."); rotation = ((int)Math.Round(value)) % 360; }
-            if (S(side, "side_data_type") == "Stereo 3D") throw new InvalidOperationException("Spatial/stereoscopic video is not supported.");
+            if (side.TryGetProperty("rotation", out _)) { var value = Number(side, "rotation"); if (Math.Abs(value - Math.Round(value / 90) * 90) > .01) throw new InvalidOperationException("Only right-angle video orientation is verified."); rotation = ((int)Math.Round(value)) % 360; }
+            if (Text(side, "side_data_type") == "Stereo 3D") throw new InvalidOperationException("Spatial/stereoscopic video is not supported.");
         }
         // A track without its own duration takes the container duration.
-        return new Track((int)N(s, "index"), S(s, "codec_name"), Math.Max(0, N(s, "start_time") - origin), N(s, "duration", duration),
-            (int)N(s, "width"), (int)N(s, "height"), Rate(S(s, "r_frame_rate")), (int)N(s, "sample_rate"), rotation);
+        return new Track((int)Number(s, "index"), Text(s, "codec_name"), Math.Max(0, Number(s, "start_time") - origin), Number(s, "duration", duration),
+            (int)Number(s, "width"), (int)Number(s, "height"), Rate(Text(s, "r_frame_rate")), (int)Number(s, "sample_rate"), rotation);
     }
 }

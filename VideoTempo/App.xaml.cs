@@ -1,8 +1,6 @@
-using System;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
-using System.Windows.Threading;
 
 namespace VideoTempo;
 
@@ -15,7 +13,7 @@ public partial class App : Application
     [System.Runtime.InteropServices.DllImport("dwmapi.dll", PreserveSig = true)]
     static extern int DwmSetWindowAttribute(nint window, int attribute, ref int value, int size);
 
-    public App() => RenderOptions.ProcessRenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
+    public App() => RenderOptions.ProcessRenderMode = RenderMode.SoftwareOnly;
 
     internal static void ThemeTitleBar(Window window) => window.SourceInitialized += (_, _) =>
     {

@@ -7,9 +7,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Diagnostics;
 using System.Globalization;
-using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Threading;
 using Tempo.Core;
 
 namespace VideoTempo;
@@ -313,7 +311,7 @@ public partial class MainWindow : Window
         else if (e.Key == Key.S) { e.Handled = true; await SaveAsync(); }
     }
 
-    void WindowClosing(object sender, System.ComponentModel.CancelEventArgs e)
+    void WindowClosing(object sender, CancelEventArgs e)
     {
         if (operation != null)
         {

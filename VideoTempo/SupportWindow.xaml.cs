@@ -43,7 +43,7 @@ public partial class SupportWindow : Window
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception || ex is InvalidOperationException) { Feedback.Text = "Couldn't open an app. Copy the address or try again. " + ex.Message; }
     }
     void DonateClicked(object s, RoutedEventArgs e) => Open("https://ko-fi.com/valmero");
-    void ContactClicked(object s, RoutedEventArgs e) => Open("mailto:video-tempo-support@valmero.com");
+    void ContactClicked(object s, RoutedEventArgs e) => Open("mailto:" + Address);
     void CopyClicked(object s, RoutedEventArgs e)
     {
         try { Clipboard.SetText(Address); Feedback.Text = "Support address copied."; }

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
-using Tempo.Core;
 
 namespace Tempo.Core.Tests;
 

@@ -1,5 +1,4 @@
 using System.Globalization;
-using Tempo.Core;
 
 namespace Tempo.Core.Tests;
 
